@@ -41,7 +41,7 @@ namespace StickHead
         {
             try { Stick.Shutdown(); } catch { }
             I = null;
-            try { H?.UnpatchSelf(); } catch { }
+            try { H?.UnpatchAll(GUID); } catch { }
         }
         internal static void LogInfo(string m) { try { I?.Logger.LogInfo(m); } catch { } }
         internal static void LogWarn(string m) { try { I?.Logger.LogWarning(m); } catch { } }
