@@ -1,7 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Driver;
-using StickHead;
+using UnityEngine;
 using Xunit;
 
 // The plug-in's state is static, so the tests run one at a time.
@@ -20,10 +21,17 @@ namespace StickHead.Tests
         protected StickHeadPlugin Plugin;
         private readonly TextWriter _out = Console.Out;
 
+        protected PlayerAvatar Bob;
+
+        /// <summary>
+        /// The clock runs on by 10 s between tests, past every window and cooldown the plug-in
+        /// keeps, as time passes between two games.
+        /// </summary>
         protected Rig()
         {
             Console.SetOut(Log);
             World.Reset();
+            World.Step(10f);
         }
 
         protected string CfgPath => Path.Combine(Dir, StickHeadPlugin.GUID + ".cfg");
@@ -40,6 +48,38 @@ namespace StickHead.Tests
             Plugin = World.LoadPlugin<StickHeadPlugin>(Dir);
             return me;
         }
+
+        /// <summary>Starts a game with Bob at 0 0 3 and rides him.</summary>
+        protected PlayerAvatar Ride(Mode mode = Mode.Single, int actor = 0)
+        {
+            PlayerAvatar me = Start(mode);
+            Bob = World.AddMate("Bob", new Vector3(0f, 0f, 3f), actor);
+            AttachTo(Bob);
+            return me;
+        }
+
+        /// <summary>Lets the plug-in see the players, aims at the teammate's chest and presses R.</summary>
+        protected static void AttachTo(PlayerAvatar p)
+        {
+            World.Wait(0.5f);
+            World.Aim(p.transform.position + Vector3.up * 0.9f);
+            Key(KeyCode.R);
+        }
+
+        protected static void Key(KeyCode key)
+        {
+            World.Press(key);
+            World.Step();
+        }
+
+        /// <summary>The local rigidbody is kinematic exactly while the plug-in pins it.</summary>
+        protected static bool Riding => PlayerController.instance.rb.isKinematic;
+        protected static List<string> Hud => World.Hud();
+        protected string Cfg => File.ReadAllText(CfgPath);
+        protected void Set(string section, string key, string value) => Plugin.Config[section, key].SetSerializedValue(value);
+
+        protected static void Near(Vector3 want, Vector3 got) =>
+            Assert.True((want - got).magnitude < 1e-3f, "want " + want + ", got " + got);
 
         public void Dispose()
         {
