@@ -59,17 +59,16 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, ConfigDescription description)
         {
             ConfigFile = file; Definition = definition; SettingType = settingType;
-            DefaultValue = defaultValue; Description = description ?? new ConfigDescription("");
+            Description = description ?? new ConfigDescription("");
         }
 
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
         public string GetSerializedValue()
@@ -94,7 +93,7 @@ namespace BepInEx.Configuration
         private T _value;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description)
+            : base(file, definition, typeof(T), description)
         {
             _value = Clamp(defaultValue);
         }

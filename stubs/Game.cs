@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 
-public enum InputKey { Jump, Crouch, Tumble }
+public enum InputKey { Tumble }
 
 public class PlayerAvatar : MonoBehaviour
 {
@@ -119,7 +119,7 @@ public static class SemiFunc
     public static bool IsMasterClientOrSingleplayer() => !GameManager.Multiplayer() || PhotonNetwork.IsMasterClient;
 }
 
-public enum EnemyState { None, Spawn, Roaming, Investigate, ChasePlayer, Despawn }
+public enum EnemyState { None, Despawn }
 
 public class HealthEnemy : MonoBehaviour
 {

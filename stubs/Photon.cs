@@ -20,8 +20,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -46,14 +45,12 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered }
+    public enum RpcTarget { All, Others, MasterClient }
 
     public struct PhotonMessageInfo
     {
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; Timestamp = timestamp; photonView = view; }
+        public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; }
         public Player Sender { get; }
-        public int Timestamp { get; }
-        public PhotonView photonView { get; }
     }
 
     public class PhotonView : MonoBehaviour

@@ -64,7 +64,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -73,8 +72,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { _active = value; }
 
@@ -162,7 +159,6 @@ namespace UnityEngine
 
         public Transform parent { get; private set; }
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
 
         public Vector3 position
