@@ -499,8 +499,10 @@ namespace StickHead
 
         public void Kill()
         {
-            // Destroying the root also takes all child particle systems.
-            // Safe if already destroyed.
+            // Destroying the root also takes all child particle systems, but not the materials
+            // made for them at runtime, so those go first. Safe if already destroyed.
+            try { foreach (Renderer r in GetComponentsInChildren<Renderer>(true)) { if (r.sharedMaterial != null) { Destroy(r.sharedMaterial); } } }
+            catch { }
             try { if (gameObject != null) { Destroy(gameObject); } }
             catch { }
         }

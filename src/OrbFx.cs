@@ -554,7 +554,7 @@ namespace StickHead {
             if (_halo != null) _halo.localScale = Vector3.one * (_haloSize * (1f + Mathf.Sin(t * 2.7f) * 0.035f) * birth);
             if (_orbitA != null) _orbitA.localRotation = Quaternion.Euler(67f + Mathf.Sin(t * .7f) * 9f, t * 24f, t * 74f);
             if (_orbitB != null) _orbitB.localRotation = Quaternion.Euler(-48f, t * -28f + 32f, t * -48f);
-            if (_trail != null) { _trail.startWidth = _trailWidth * (0.55f + sp * 0.45f); _trail.time = _trailTime * (0.7f + sp * 0.3f); }
+            if (_trail != null) { _trail.startWidth = Mathf.Max(0.012f, _trailWidth * (0.55f + sp * 0.45f)); _trail.time = _trailTime * (0.7f + sp * 0.3f); }
         }
 
         // ORB: face the cam, skip if dying

@@ -646,6 +646,8 @@ namespace StickHead
             Vector3 last = _pos;
             _phase = P_IDLE;
             _target = null;
+            // The materials made at runtime for the orb's parts do not go with the root.
+            try { if (_root != null) foreach (Renderer r in _root.GetComponentsInChildren<Renderer>(true)) if (r.sharedMaterial != null) UnityEngine.Object.Destroy(r.sharedMaterial); } catch { }
             try { if (_root != null) UnityEngine.Object.Destroy(_root); } catch { }
             _root = null;
             _core = null; _glow = null; _glow2 = null;

@@ -1088,7 +1088,7 @@ namespace StickHead
                 if (c != null) return c;
             }
             catch { }
-            try { return SemiFunc.MainCamera(); }
+            try { Camera c = SemiFunc.MainCamera(); if (c != null) return c; }
             catch { }
             // Camera.main first, then the game's main camera, then OrbFx.
             return OrbFx.Cam();
