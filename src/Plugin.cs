@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace StickHead
 {
-    [BepInPlugin(GUID, "StickHead 头顶黏人", "1.3.1")]
+    [BepInPlugin(GUID, "StickHead 头顶黏人", VERSION)]
     public class StickHeadPlugin : BaseUnityPlugin
     {
         public const string GUID = "com.branonix.stickhead";

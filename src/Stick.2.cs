@@ -68,7 +68,7 @@ namespace StickHead
             // Lang.En is set before BindAll so every entry binds under the current language
             // labels. The change handler is attached only after binding.
             Lang.Cfg = c;
-            Lang.E = c.Bind("0.Language", "Language", "中文",
+            Lang.E = c.Bind(Lang.SecLang, Lang.KeyLang, "中文",
                 new ConfigDescription(
                     "界面语言 / Interface language（改完立即生效，不用重启 / applies immediately, no restart needed）",
                     new AcceptableValueList<string>("中文", "English")));
@@ -1197,10 +1197,10 @@ namespace StickHead
             float xOrb = Screen.width - w - 22f * sc;
             float xMini = xOrb - w - gap;
             float y = Screen.height - h - 26f * sc;
-            Pill(xOrb, y, w, h, sc, KeyLabel(KOrb), SpiritOrb.CdLeft, 15f, null,
+            Pill(xOrb, y, w, h, sc, KeyLabel(KOrb), SpiritOrb.CdLeft, SpiritOrb.CD, null,
                 new Color(0.3f, 0.8f, 1f), new Color(0.82f, 0.96f, 1f, 1f));
             string mid = MiniOrb.Firing ? "×" + MiniOrb.RoundsLeft : null;
-            Pill(xMini, y, w, h, sc, KeyLabel(KMini), MiniOrb.CdLeft, 25f, mid,
+            Pill(xMini, y, w, h, sc, KeyLabel(KMini), MiniOrb.CdLeft, MiniOrb.Total, mid,
                 new Color(0.48f, 0.62f, 1f), new Color(0.88f, 0.9f, 1f, 1f));
             // Width reserved for the shield bar. Example at scale 1: 46*2 + 8 + 10 = 110 px.
             return w * 2f + gap + 10f * sc;

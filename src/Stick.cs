@@ -545,7 +545,7 @@ namespace StickHead
             Lang.Cfg = c;
             // The language entry is bound under a fixed bilingual section and key, so it can be
             // found before the language is known.
-            Lang.E = c.Bind<string>("0.Language", "Language", "中文",
+            Lang.E = c.Bind<string>(Lang.SecLang, Lang.KeyLang, "中文",
                 new ConfigDescription("界面语言 / Interface language（改完立即生效，不用重启 / applies immediately, no restart needed）",
                     new AcceptableValueList<string>("中文", "English")));
             // Every string that is not exactly "English" selects Chinese.
