@@ -56,12 +56,8 @@ namespace StickHead
                 // Without a positive owner actor number there is no client to target, so nothing
                 // is sent.
                 if (actor <= 0) return;
-                RaiseEventOptions opt;
-                {
-                    var r = new RaiseEventOptions();
-                    r.TargetActors = new[] { actor };
-                    opt = r;
-                }
+                var opt = new RaiseEventOptions();
+                opt.TargetActors = new[] { actor };
                 PhotonNetwork.RaiseEvent(EvCode, new object[] { Magic, OpShake },
                     opt, SendOptions.SendReliable);
             }

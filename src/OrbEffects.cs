@@ -187,11 +187,10 @@ namespace StickHead
             lr.alignment = LineAlignment.View;
             lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             lr.receiveShadows = false;
-            float c = radius;
             for (int i = 0; i < 56; i++)
             {
                 float a = (i / 56f) * Mathf.PI * 2f;
-                lr.SetPosition(i, new Vector3(Mathf.Cos(a) * c, 0f, Mathf.Sin(a) * c));
+                lr.SetPosition(i, new Vector3(Mathf.Cos(a) * radius, 0f, Mathf.Sin(a) * radius));
             }
             return lr;
         }

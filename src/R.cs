@@ -67,7 +67,7 @@ namespace StickHead
             {
                 // Fields take precedence over properties of the same name. A lookup that throws,
                 // such as an ambiguous property, is recorded as a miss.
-                m = (MemberInfo)t.GetField(name, BF) ?? (MemberInfo)t.GetProperty(name, BF);
+                m = (MemberInfo)t.GetField(name, BF) ?? t.GetProperty(name, BF);
             }
             catch { m = null; }
             // Negative results are remembered per type, so repeated probes for a member the type

@@ -220,16 +220,16 @@ namespace StickHead
             _stunEnemy = e;
             _stunBase = at;
             _stunPos = at;
-            _stunUntil = Time.time + (float)STUN_SEC;
+            _stunUntil = Time.time + STUN_SEC;
             _stunNext = 0f;
 
             // An int Random.Range excludes its upper bound, so this value lies between 1 and
             // 999998.
-            try { Sync.BroadcastStun(e, at, STUN_SEC, (float)STUN_AMP, (float)STUN_STEP, UnityEngine.Random.Range(1, 999999)); }
+            try { Sync.BroadcastStun(e, at, STUN_SEC, STUN_AMP, STUN_STEP, UnityEngine.Random.Range(1, 999999)); }
             catch (Exception ex) { Stick.Log("orb stun sync: " + ex.Message); }
             // StunTick destroys this smoke when the stun ends, before its own 3.2 s lifetime is
             // up.
-            try { _stunFx = OrbEffects.Smoke(at, (float)STUN_SEC + 0.2f); }
+            try { _stunFx = OrbEffects.Smoke(at, STUN_SEC + 0.2f); }
             catch { }
 
             Stick.Log("ORB hit " + who);
@@ -244,7 +244,7 @@ namespace StickHead
             if (Time.time >= _stunUntil) { _stunEnemy = null; DropStunFx(); return; }
             if (Time.time >= _stunNext)
             {
-                _stunNext = Time.time + (float)STUN_STEP;
+                _stunNext = Time.time + STUN_STEP;
                 // X and Z offsets fall within ±1.05 m. Y falls within 0 to 1.575 m, so the enemy
                 // is never pushed below the hit point.
                 _stunPos = _stunBase + new Vector3(

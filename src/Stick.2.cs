@@ -1272,7 +1272,7 @@ namespace StickHead
             Capsule(new Rect(bx, by, barW, barH), new Color(0.14f, 0.16f, 0.2f, 0.92f));
             // Example: shield 50 of 200 gives frac 0.25. The colour sits a quarter of the way from
             // red to cyan, and the pulse below starts.
-            float frac = Mathf.Clamp01((float)cur / (float)max);
+            float frac = Mathf.Clamp01((float)cur / max);
             Color fillCol = Color.Lerp(new Color(1f, 0.3f, 0.28f), new Color(0.34f, 0.88f, 1f), frac);
             float pulse = 1f;
             if (frac <= 0.25f) pulse = 0.72f + 0.28f * Mathf.Abs(Mathf.Sin(Time.time * 4.2f));

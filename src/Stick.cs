@@ -1134,7 +1134,7 @@ namespace StickHead
                 {
                     ConfigEntryBase be = kv.Value as ConfigEntryBase;
                     // The language entry itself keeps its fixed bilingual name.
-                    if (be == null || be == (ConfigEntryBase)Lang.E) continue;
+                    if (be == null || be == Lang.E) continue;
                     // Entries that belong to other mods don't match any id and are left alone.
                     string id = IdOf(be.Definition);
                     if (id == null) continue;
@@ -1192,7 +1192,7 @@ namespace StickHead
             object[] tags = old == null ? null : old.Tags;
             if (rng == null && (tags == null || tags.Length == 0))
                 return new ConfigDescription(s);
-            return new ConfigDescription(s, rng, tags ?? (object[])new object[0]);
+            return new ConfigDescription(s, rng, tags ?? new object[0]);
         }
 
         /// <summary>ConfigEntryBase 的自动属性 backing 字段按类型与名字片段定位。</summary>
@@ -1307,7 +1307,7 @@ namespace StickHead
             {
                 Type t = ps[i].ParameterType;
                 // Example: parameters (bool, int, string) become { true, 0, null }.
-                a[i] = t == typeof(bool) ? (object)true : (t.IsValueType ? Activator.CreateInstance(t) : null);
+                a[i] = t == typeof(bool) ? true : (t.IsValueType ? Activator.CreateInstance(t) : null);
             }
             return a;
         }
