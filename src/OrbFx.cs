@@ -26,7 +26,7 @@ namespace StickHead {
         /// </summary>
         internal static bool Ready => Pick(true) != null;
 
-        // ORB: find a usable shader by name, null on failure
+        // find a usable shader by name, null on failure
         public static Shader Pick(bool additive) {
             // Only a found shader is cached. A null result is looked up again on the next call.
             if (additive && _add != null) return _add;
@@ -46,7 +46,7 @@ namespace StickHead {
             }
             return sh;
         }
-        // ORB: find helper, skips bad shaders, null on failure
+        // find helper, skips bad shaders, null on failure
         private static Shader Find(params string[] names) {
             for (int i = 0; i < names.Length; i++)
                 try {
@@ -57,7 +57,7 @@ namespace StickHead {
             return null;
         }
 
-        // ORB: pick the camera, any recent one, null on failure
+        // pick the camera, any recent one, null on failure
         public static Camera Cam() {
             // A cached camera is reused only while it is active and enabled.
             if (_cam != null && _cam.isActiveAndEnabled) return _cam;
@@ -77,7 +77,7 @@ namespace StickHead {
         }
 
         // soft white falloff so the glow reads round, not square
-        // ORB: the soft round blob static texture
+        // the soft round blob static texture
         public static Texture2D GlowTex() {
             if (_glowTex != null) return _glowTex;
             const int n = 96;
@@ -99,7 +99,7 @@ namespace StickHead {
         }
 
         // hot centered blob for the little core and bright puffs
-        // ORB: the tighter hotter blob texture
+        // the tighter hotter blob texture
         public static Texture2D PuffTex() {
             if (_puffTex != null) return _puffTex;
             const int n = 48;
@@ -118,7 +118,7 @@ namespace StickHead {
             return _puffTex = NewTex(n, px, "StickHeadOrbCore");
         }
 
-        // ORB: builds one square blob texture, wraps, filters, retains
+        // builds one square blob texture, wraps, filters, retains
         private static Texture2D NewTex(int n, Color32[] px, string texName) {
             Texture2D t = new Texture2D(n, n, TextureFormat.RGBA32, false);
             // Clamp stops bilinear sampling from pulling the opposite edge into the quad border.
@@ -131,7 +131,7 @@ namespace StickHead {
             return t;
         }
 
-        // ORB: builds and retains one quad mesh
+        // builds and retains one quad mesh
         public static Mesh Quad() {
             if (_quad != null) return _quad;
             Mesh m = new Mesh();
@@ -147,18 +147,18 @@ namespace StickHead {
             return _quad = m;
         }
 
-        // ORB: builds one ring mesh of a single open arc
+        // builds one ring mesh of a single open arc
         internal static Mesh OrbitMesh() {
             if (_orbitMesh == null) _orbitMesh = Bands("StickHeadOrbOrbit", 1, 48, 0.72f, 0.011f);
             return _orbitMesh;
         }
 
-        // ORB: builds one bold expanding ring mesh of three evenly spaced arcs
+        // builds one bold expanding ring mesh of three evenly spaced arcs
         internal static Mesh ImpactMesh() {
             if (_impactMesh == null) _impactMesh = Bands("StickHeadImpactRing", 3, 16, 0.86f, 0.014f);
             return _impactMesh;
         }
-        // ORB: makes a mesh of several arc segments
+        // makes a mesh of several arc segments
         private static Mesh Bands(string name, int arcs, int segments, float fraction, float width) {
             // Each arc has segments+1 inner/outer vertex pairs. Orbit: 1*49*2 = 98 vertices;
             // impact: 3*17*2 = 102.
@@ -193,7 +193,7 @@ namespace StickHead {
             m.vertices = v; m.uv = u; m.triangles = t; m.RecalculateBounds(); return m;
         }
 
-        // ORB: builds the final burst mesh once
+        // builds the final burst mesh once
         internal static Mesh ShardMesh() {
             if (_shardMesh != null) return _shardMesh;
             var v = new Vector3[24]; var u = new Vector2[24]; var t = new int[36];
@@ -372,7 +372,7 @@ namespace StickHead {
         public static readonly Color C_TRAIL = new Color(0.35f, 0.90f, 1.00f, 0.82f);
         public static readonly Color C_SHARD = new Color(0.62f, 0.96f, 1.00f, 0.78f);
 
-        // ORB: spawn for one real ball, null on fail
+        // spawn for one real ball, null on fail
         public static OrbView Spawn(Vector3 at, float scale) {
             GameObject go = null;
             try {
@@ -439,12 +439,12 @@ namespace StickHead {
         private float _trailWidth, _trailTime;
         private bool _built, _held, _dying;
 
-        // ORB: start one-time
+        // take the shared resources as soon as the view exists
         private void Awake() {
             HoldResources();
         }
 
-        // ORB: take gl bits
+        // take a share of the shared textures, materials and meshes
         private void HoldResources() {
             // Unity only calls OnDestroy on objects that were active at some point, so acquiring
             // on an inactive object would leave a count that Release never takes back. The _held
@@ -455,13 +455,13 @@ namespace StickHead {
             OrbFx.Acquire(); _held = true;
         }
 
-        // ORB: build one ball, create and build mesh bit
+        // build one full orb
         public void Build(float scale) { BuildInternal(scale, true); }
 
-        // ORB: build one tiny ball
+        // build one tiny ball
         public void BuildMini(float scale) { BuildInternal(scale, false); }
 
-        // ORB: make the pieces, delete root on fail
+        // make the pieces, delete root on fail
         private void BuildInternal(float scale, bool big) {
             if (_built || _dying) return;
             HoldResources();
@@ -469,7 +469,7 @@ namespace StickHead {
             // so the spawner logs it and returns null.
             try { BuildParts(scale, big); _built = true; } catch { _dying = true; gameObject.SetActive(false); Destroy(gameObject); throw; }
         }
-        // ORB: lay out quads, orbit and trail
+        // lay out quads, orbit and trail
         private void BuildParts(float scale, bool big) {
             // Scale is clamped to .2..3 for full orbs and .05..3 for minis. At scale 1 a full orb
             // has core .19, glow .64 and halo 1.04.
@@ -500,7 +500,7 @@ namespace StickHead {
             FaceCamera();
         }
         // child mesh quad, flat texture color
-        // ORB: make one mesh bit, set color
+        // make one mesh part, set its color
         private Transform MeshPart(string partName, Mesh mesh, Material material, Color color) {
             var go = new GameObject(partName);
             go.transform.SetParent(transform, false);
@@ -518,25 +518,24 @@ namespace StickHead {
             return go.transform;
         }
 
-        // ORB: stamp the pose speed, clamp ok
-        // ORB: clamp the speed to a sane non-negative value
+        // clamp the speed to a sane non-negative value
         public void SetSpeed(float v) { _speed = float.IsNaN(v) || float.IsInfinity(v) ? 0f : Mathf.Max(0f, v); }
 
-        // ORB: move the ball a frame, skip if dying
+        // move the ball a frame, skip if dying
         public void Pose(Vector3 position) {
             if (!_dying) transform.position = position;
         }
 
-        // ORB: move it and set speed, skip if dying
+        // move it and set speed, skip if dying
         public void Pose(Vector3 position, float speed) {
             Pose(position);
             SetSpeed(speed);
         }
 
-        // ORB: step anim, skip if dying
+        // step anim, skip if dying
         private void Update() { if (_built && !_dying) Animate(); }
 
-        // ORB: drive the pulse and orbit
+        // drive the pulse and orbit
         private void Animate() {
             float age = Mathf.Max(0f, Time.time - _born);
             float t = age + _phase;
@@ -557,10 +556,10 @@ namespace StickHead {
             if (_trail != null) { _trail.startWidth = Mathf.Max(0.012f, _trailWidth * (0.55f + sp * 0.45f)); _trail.time = _trailTime * (0.7f + sp * 0.3f); }
         }
 
-        // ORB: face the cam, skip if dying
+        // face the cam, skip if dying
         private void LateUpdate() { if (_built && !_dying) FaceCamera(); }
 
-        // ORB: billboard the quads
+        // billboard the quads
         private void FaceCamera() {
             var cam = OrbFx.Cam();
             // With no camera the quads keep their last rotation.
@@ -573,14 +572,14 @@ namespace StickHead {
             if (_halo != null) _halo.rotation = q;
         }
 
-        // ORB: trail restart
+        // trail restart
         private void OnEnable() {
             // Clearing on enable and disable stops a streak from the hidden position to the new
             // one.
             if (_trail != null) { _trail.Clear(); _trail.emitting = true; }
         }
 
-        // ORB: trail stop
+        // trail stop
         private void OnDisable() {
             if (_trail != null) { _trail.emitting = false; _trail.Clear(); }
         }
