@@ -18,7 +18,7 @@ namespace StickHead
         public const string KeyLang = "Language";
 
         public static ConfigFile Cfg;
-        public static ConfigEntry<string> E;
+        public static ConfigEntry<string> Entry;
         /// <summary>
         /// False until set, so every lookup returns Chinese before the config is read.
         /// </summary>

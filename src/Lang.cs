@@ -15,7 +15,7 @@ namespace StickHead
         public const string KeyLang = "Language";
 
         public static ConfigFile Cfg;
-        public static ConfigEntry<string> E;
+        public static ConfigEntry<string> Entry;
         /// <summary>
         /// Language switch read only by R; Sec, Key and Desc ignore it and take the language as an
         /// argument.

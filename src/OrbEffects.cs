@@ -261,13 +261,13 @@ namespace StickHead
             Shader add = OrbEffects.Pick(true);
             Shader alp = OrbEffects.Pick(false);
 
-            _core = OrbFx_Ball("core", transform, 0.15f * _scale, OrbEffects.C_CORE, alp).transform;
-            // _gs1 and _gs2 must be set before the glow balls are built, because Update rescales
-            // the shells from these same fields every frame.
-            _gs1 = 0.52f;
-            _gs2 = 1.02f;
-            _glow = OrbFx_Ball("glow", transform, _gs1 * _scale, OrbEffects.C_GLOW, add).transform;
-            _glow2 = OrbFx_Ball("glow2", transform, _gs2 * _scale, OrbEffects.C_GLOW2, add).transform;
+            _core = Ball("core", transform, 0.15f * _scale, OrbEffects.C_CORE, alp).transform;
+            // _glowSize and _glow2Size must be set before the glow balls are built, because Update
+            // rescales the shells from these same fields every frame.
+            _glowSize = 0.52f;
+            _glow2Size = 1.02f;
+            _glow = Ball("glow", transform, _glowSize * _scale, OrbEffects.C_GLOW, add).transform;
+            _glow2 = Ball("glow2", transform, _glow2Size * _scale, OrbEffects.C_GLOW2, add).transform;
 
             _ringRoot = new GameObject("rings").transform;
             _ringRoot.SetParent(transform, false);
@@ -276,7 +276,7 @@ namespace StickHead
             {
                 // Radii step by 0.13, giving 0.62, 0.75 and 0.88 times _scale. All sit outside the
                 // inner glow shell (0.52) and inside the outer one (1.02).
-                _rings[i] = OrbFx_Ring(_ringRoot, (0.62f + i * 0.13f) * _scale, i);
+                _rings[i] = Ring(_ringRoot, (0.62f + i * 0.13f) * _scale, i);
             }
             _ringBase = new Quaternion[]
             {
@@ -296,8 +296,8 @@ namespace StickHead
             _light.type = LightType.Point;
             _light.color = OrbEffects.C_LIGHT;
             _light.range = 5.5f * _scale;
-            _liBase = 4.4f;
-            _light.intensity = _liBase;
+            _lightBase = 4.4f;
+            _light.intensity = _lightBase;
             _light.shadows = LightShadows.None;
 
             // The trail width uses a floor of 0.6 on scale, so a 0.2-scale orb still gets a
@@ -315,11 +315,11 @@ namespace StickHead
             Shader add = OrbEffects.Pick(true);
             Shader alp = OrbEffects.Pick(false);
 
-            _core = OrbFx_Ball("core", transform, 0.22f * _scale, OrbEffects.C_CORE, alp).transform;
-            _gs1 = 0.66f;
-            _gs2 = 1.14f;
-            _glow = OrbFx_Ball("glow", transform, _gs1 * _scale, OrbEffects.C_GLOW, add).transform;
-            _glow2 = OrbFx_Ball("glow2", transform, _gs2 * _scale, OrbEffects.C_GLOW2, add).transform;
+            _core = Ball("core", transform, 0.22f * _scale, OrbEffects.C_CORE, alp).transform;
+            _glowSize = 0.66f;
+            _glow2Size = 1.14f;
+            _glow = Ball("glow", transform, _glowSize * _scale, OrbEffects.C_GLOW, add).transform;
+            _glow2 = Ball("glow2", transform, _glow2Size * _scale, OrbEffects.C_GLOW2, add).transform;
 
             GameObject pg = new GameObject("spark");
             pg.transform.SetParent(transform, false);
@@ -343,15 +343,15 @@ namespace StickHead
             _light.color = OrbEffects.C_LIGHT;
             // At small scales the floor takes over, e.g. scale 0.2 gives 1.1, raised to 3.2.
             _light.range = Mathf.Max(3.2f, 5.5f * _scale);
-            _liBase = 2.8f;
-            _light.intensity = _liBase;
+            _lightBase = 2.8f;
+            _light.intensity = _lightBase;
             _light.shadows = LightShadows.None;
 
             // Tiny trail so it reads solid at glance in night scenes
             _trail = OrbEffects.Trail(transform, Mathf.Max(0.12f, 0.26f * _scale), OrbEffects.C_TRAIL, 0.45f);
         }
 
-        private static GameObject OrbFx_Ball(string n, Transform p, float s, Color c, Shader sh)
+        private static GameObject Ball(string n, Transform p, float s, Color c, Shader sh)
         {
             GameObject g = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             g.name = n;
@@ -369,7 +369,7 @@ namespace StickHead
             return g;
         }
 
-        private static LineRenderer OrbFx_Ring(Transform p, float radius, int idx)
+        private static LineRenderer Ring(Transform p, float radius, int idx)
         {
             GameObject g = new GameObject("ring" + idx);
             g.transform.SetParent(p, false);
@@ -464,17 +464,17 @@ namespace StickHead
             float bob = Mathf.Sin(_pulse * 2.6f) * 0.05f * _scale;
             float s1 = 1f + Mathf.Sin(_pulse * 6.2f) * 0.10f;          // inner halo pulse
             float s2 = 1f + Mathf.Sin(_pulse * 4.1f + 1.3f) * 0.16f;   // outer shell pulse
-            // The scale is rebuilt from _gs1/_gs2 and _scale each frame, not multiplied onto the
-            // current scale, so the pulse cannot drift. The inner shell ranges 0.9 to 1.1 and the
-            // outer 0.84 to 1.16 times its base size.
-            if (_glow != null) { _glow.localScale = Vector3.one * (_gs1 * _scale * s1); }
-            if (_glow2 != null) { _glow2.localScale = Vector3.one * (_gs2 * _scale * s2); }
+            // The scale is rebuilt from _glowSize/_glow2Size and _scale each frame, not multiplied
+            // onto the current scale, so the pulse cannot drift. The inner shell ranges 0.9 to 1.1
+            // and the outer 0.84 to 1.16 times its base size.
+            if (_glow != null) { _glow.localScale = Vector3.one * (_glowSize * _scale * s1); }
+            if (_glow2 != null) { _glow2.localScale = Vector3.one * (_glow2Size * _scale * s2); }
             if (_core != null) { _core.localPosition = new Vector3(0f, bob, 0f); }
             if (_light != null)
             {
-                // Intensity swings by ±30% around _liBase, e.g. 4.4 gives 3.08 to 5.72, so it
+                // Intensity swings by ±30% around _lightBase, e.g. 4.4 gives 3.08 to 5.72, so it
                 // never reaches zero.
-                _light.intensity = _liBase + Mathf.Sin(_pulse * 7f) * (_liBase * 0.3f);
+                _light.intensity = _lightBase + Mathf.Sin(_pulse * 7f) * (_lightBase * 0.3f);
             }
             if (_rings != null && _ringBase != null)
             {
@@ -514,7 +514,7 @@ namespace StickHead
         private float _pulse;
         private float _scale = 1f;
         private Quaternion[] _ringBase;
-        private float _gs1 = 0.46f, _gs2 = 0.9f, _liBase = 3.2f;
+        private float _glowSize = 0.46f, _glow2Size = 0.9f, _lightBase = 3.2f;
     }
 
     // --------------------------------------------------------------

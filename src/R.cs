@@ -41,11 +41,11 @@ namespace StickHead
             {
                 // The first type whose simple name matches wins, in assembly order. Assemblies
                 // whose types cannot be loaded are skipped rather than ending the search.
-                Assembly[] ass = AppDomain.CurrentDomain.GetAssemblies();
-                for (int a = 0; a < ass.Length && found == null; a++)
+                Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
+                for (int a = 0; a < assemblies.Length && found == null; a++)
                 {
                     Type[] ts;
-                    try { ts = ass[a].GetTypes(); } catch { continue; }
+                    try { ts = assemblies[a].GetTypes(); } catch { continue; }
                     for (int i = 0; i < ts.Length; i++)
                         if (ts[i].Name == simpleName) { found = ts[i]; break; }
                 }

@@ -68,14 +68,14 @@ namespace StickHead
             // Lang.En is set before BindAll so every entry binds under the current language
             // labels. The change handler is attached only after binding.
             Lang.Cfg = c;
-            Lang.E = c.Bind(Lang.SecLang, Lang.KeyLang, "中文",
+            Lang.Entry = c.Bind(Lang.SecLang, Lang.KeyLang, "中文",
                 new ConfigDescription(
                     "界面语言 / Interface language（改完立即生效，不用重启 / applies immediately, no restart needed）",
                     new AcceptableValueList<string>("中文", "English")));
-            Lang.En = Lang.E.Value == "English";
+            Lang.En = Lang.Entry.Value == "English";
 
             BindAll();
-            Lang.E.SettingChanged += OnLangChanged;
+            Lang.Entry.SettingChanged += OnLangChanged;
             _shieldMax = ShieldCfgMax();
             _shield = _shieldMax;
         }
@@ -93,7 +93,7 @@ namespace StickHead
         {
             try
             {
-                bool en = Lang.E != null && Lang.E.Value == "English";
+                bool en = Lang.Entry != null && Lang.Entry.Value == "English";
                 if (en == Lang.En) return;          // 没真变
                 Lang.En = en;
 
@@ -102,7 +102,7 @@ namespace StickHead
                 foreach (System.Collections.DictionaryEntry de in EntriesDict(c))
                 {
                     ConfigEntryBase entry = de.Value as ConfigEntryBase;
-                    if (entry == null || entry == Lang.E) continue;   // 切换开关自己不动
+                    if (entry == null || entry == Lang.Entry) continue;   // 切换开关自己不动
                     string id = IdOf(entry.Definition);
                     if (id == null) { skipped++; continue; }          // 不是本模组的条目，绝不碰
                     try
@@ -120,7 +120,7 @@ namespace StickHead
                 }
 
                 // 字典只按定义分桶，改 Definition 后桶错位，需要重建。
-                bool idx = RebuildEntries(c);
+                bool rebuilt = RebuildEntries(c);
                 // Runs only after the dictionary rebuild, because entries were relabelled in place
                 // and the dictionary still buckets them by their old definitions. Saving then
                 // writes each entry under its new section and key. PurgeOther then removes any
@@ -129,7 +129,7 @@ namespace StickHead
                 PurgeOther(c);
 
                 Log("lang switch -> " + (en ? "English" : "Chinese") + " relabeled=" + done + " skipped=" + skipped
-                    + " dict=" + (idx ? "ok" : "FAIL"));
+                    + " dict=" + (rebuilt ? "ok" : "FAIL"));
 
                 // The menu rebuild is deferred 0.15 s and picked up by MenuRefreshTick.
                 _uiRefreshAt = Time.time + 0.15f;
@@ -850,7 +850,7 @@ namespace StickHead
             On = false; Target = null;
             SetStiff(false);
             ReleaseRb();
-            if (Lang.E != null) Lang.E.SettingChanged -= OnLangChanged;
+            if (Lang.Entry != null) Lang.Entry.SettingChanged -= OnLangChanged;
             if (_dot != null) Object.Destroy(_dot);
             _dot = null;
         }

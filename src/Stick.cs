@@ -205,7 +205,7 @@ namespace StickHead
             ReleaseRb();
             // Removes the handler that Init added, so a later Init doesn't subscribe it twice.
             Net.Shutdown();
-            if (Lang.E != null) Lang.E.SettingChanged -= OnLangChanged;
+            if (Lang.Entry != null) Lang.Entry.SettingChanged -= OnLangChanged;
         }
 
         // ============== 扫描 ==============
@@ -545,14 +545,14 @@ namespace StickHead
             Lang.Cfg = c;
             // The language entry is bound under a fixed bilingual section and key, so it can be
             // found before the language is known.
-            Lang.E = c.Bind<string>(Lang.SecLang, Lang.KeyLang, "中文",
+            Lang.Entry = c.Bind<string>(Lang.SecLang, Lang.KeyLang, "中文",
                 new ConfigDescription("界面语言 / Interface language（改完立即生效，不用重启 / applies immediately, no restart needed）",
                     new AcceptableValueList<string>("中文", "English")));
             // Every string that is not exactly "English" selects Chinese.
-            Lang.En = Lang.E.Value == "English";
+            Lang.En = Lang.Entry.Value == "English";
             BindAll();
             // Subscribed after BindAll, so the first binding doesn't trigger a relabel.
-            Lang.E.SettingChanged += OnLangChanged;
+            Lang.Entry.SettingChanged += OnLangChanged;
         }
 
         // 每帧
@@ -1122,7 +1122,7 @@ namespace StickHead
             {
                 // Returns early when the language hasn't really changed, so this handler doesn't
                 // relabel twice.
-                bool en = Lang.E != null && Lang.E.Value == "English";
+                bool en = Lang.Entry != null && Lang.Entry.Value == "English";
                 if (en == Lang.En) return;
                 Lang.En = en;
 
@@ -1134,7 +1134,7 @@ namespace StickHead
                 {
                     ConfigEntryBase be = kv.Value as ConfigEntryBase;
                     // The language entry itself keeps its fixed bilingual name.
-                    if (be == null || be == Lang.E) continue;
+                    if (be == null || be == Lang.Entry) continue;
                     // Entries that belong to other mods don't match any id and are left alone.
                     string id = IdOf(be.Definition);
                     if (id == null) continue;
