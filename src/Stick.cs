@@ -89,8 +89,8 @@ namespace StickHead
         /// Component lists from the last TopY refresh; they belong to _topFor and are rebuilt when
         /// the target changes or _topAt passes.
         /// </summary>
-        private static UnityEngine.Collider[] _topCols;
-        private static UnityEngine.Renderer[] _topRends;
+        private static Collider[] _topCols;
+        private static Renderer[] _topRends;
         private static float _topAt;
 
         /// <summary>
@@ -99,15 +99,15 @@ namespace StickHead
         private static int _lastSig = -1; // 1.1.9：扫描日志签名去抖
 
         // 提示文字描边
-        private static readonly UnityEngine.Vector2[] _outline = new UnityEngine.Vector2[] {
-            new UnityEngine.Vector2(-1,-1), new UnityEngine.Vector2(1,-1),
-            new UnityEngine.Vector2(-1,1), new UnityEngine.Vector2(1,1),
-            new UnityEngine.Vector2(0,-1.5f), new UnityEngine.Vector2(0,1.5f),
-            new UnityEngine.Vector2(-1.5f,0), new UnityEngine.Vector2(1.5f,0) };
+        private static readonly Vector2[] _outline = new Vector2[] {
+            new Vector2(-1,-1), new Vector2(1,-1),
+            new Vector2(-1,1), new Vector2(1,1),
+            new Vector2(0,-1.5f), new Vector2(0,1.5f),
+            new Vector2(-1.5f,0), new Vector2(1.5f,0) };
         /// <summary>
         /// Label style created lazily inside Line, because GUI.skin can only be read during OnGUI.
         /// </summary>
-        private static UnityEngine.GUIStyle _st;
+        private static GUIStyle _st;
         /// <summary>
         /// Cached lookup of ConfigFile's entries field; EntriesField fills it on first use.
         /// </summary>
